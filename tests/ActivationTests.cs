@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -19,9 +18,8 @@ public class ActivationTests : GameTest
     {
         var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ActivationServer.exe") + "\" " + port)
         {
-            UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8
+            UseShellExecute = false, RedirectStandardOutput = true
         };
-        psi.EnvironmentVariables["LANG"] = "C.UTF-8";
         _server = Process.Start(psi);
         _server.StandardOutput.ReadLine(); // listening
         new Thread(() =>

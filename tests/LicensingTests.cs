@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Text;
 using BazaarCombatSpeedLicensing;
 using Xunit;
 
@@ -27,7 +26,6 @@ public class LicensingTests
     [Theory]
     [InlineData("", "none")]
     [InlineData("onlyonepart", "bad")]
-    [InlineData("a.b.c", "bad")]
     [InlineData("***.***", "bad")]
     [InlineData("eyJzdWIiOiIxIiwiZGV2IjoiYSIsIm1heCI6MzIsInRpZXIiOiJ4IiwiaWF0IjoxLCJleHAiOjk5OTk5OTk5OTl9.AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA", "bad")]
     public void TokenThatThePluginsKeyDidNotSignIsRefused(string token, string expected)

@@ -30,7 +30,6 @@ public class PluginTests : GameTest
         RunUntil("[overlay] " + LoginHint);
 
         Press("UpArrow");
-        GameHost.Frame();
         Assert.Contains("CombatMultiplier = 2.5", File.ReadAllText(ConfigPath));
         Assert.DoesNotContain("ускорение", Output.ToString());
     }

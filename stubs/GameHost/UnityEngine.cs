@@ -18,10 +18,9 @@ namespace UnityEngine
 
     public class GameObject : Object
     {
-        public string name;
         public HideFlags hideFlags;
 
-        public GameObject(string name) { this.name = name; }
+        public GameObject(string name) { }
 
         public T AddComponent<T>() where T : MonoBehaviour { return (T)AddComponent(typeof(T)); }
 
