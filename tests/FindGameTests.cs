@@ -50,7 +50,7 @@ public class FindGameTests : IDisposable
 
         Assert.Equal(0, Run(output));
         byte[] bytes = File.ReadAllBytes(output);
-        Assert.Equal(Encoding.Unicode.GetBytes(game), bytes); // UTF-16LE, no BOM
+        Assert.Equal(Encoding.Unicode.GetBytes(Path.Combine(game, "TheBazaar.exe")), bytes); // UTF-16LE, no BOM
     }
 
     [Fact]
@@ -66,7 +66,7 @@ public class FindGameTests : IDisposable
         string output = Path.Combine(_dir, "found.txt");
 
         Assert.Equal(0, Run(output));
-        Assert.Equal(game, File.ReadAllText(output, Encoding.Unicode));
+        Assert.Equal(Path.Combine(game, "TheBazaar.exe"), File.ReadAllText(output, Encoding.Unicode));
     }
 
     [Fact]

@@ -72,7 +72,7 @@ static class FindGame
       // Turns forward slashes and trailing separators into one form, e.g. "C:/Steam/x/" becomes
       // "C:\Steam\x".
       string dir = c.Replace('/', '\\').TrimEnd('\\');
-      if (File.Exists(Path.Combine(dir, Exe))) return Path.GetFullPath(dir);
+      if (File.Exists(Path.Combine(dir, Exe))) return Path.GetFullPath(Path.Combine(dir, Exe));
     }
     return null;
   }
