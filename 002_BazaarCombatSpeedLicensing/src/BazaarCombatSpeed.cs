@@ -15,7 +15,7 @@ using BazaarCombatSpeedLicensing;
 /// которую игра передаёт в TheBazaar.CombatSimHandler.SetSpeed.
 /// Потолок множителя задаёт токен активации, полученный после входа через Patreon.
 /// </summary>
-[BepInPlugin(Guid, "Bazaar Combat Speed", "2.1.0")]
+[BepInPlugin(Guid, "Bazaar Combat Speed", BuildInfo.Version)]
 public class BazaarCombatSpeed : BaseUnityPlugin
 {
     public const string Guid = "bazaar.combatspeed";
